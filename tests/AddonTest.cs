@@ -16,7 +16,9 @@ namespace RedFrontier.Tests
     // Contract parameters, game side.
     public class VesselDefineParameter : ContractParameter
     {
-        public string define { get; set; }
+        private string vesselName;
+
+        public string define { get => vesselName; set => vesselName = value; }
     }
 
     public class VesselTrackingParameter : ContractParameter

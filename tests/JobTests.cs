@@ -61,13 +61,15 @@ namespace RedFrontier.Tests
         {
             AddVessel("Relay", VesselType.Relay, "Eve", MakePart(("ElectricCharge", 150, 200), ("LiquidFuel", 90, 100)));
             AddVessel("Hopper", VesselType.Lander, "Duna", MakePart(("LiquidFuel", 10, 100), ("ElectricCharge", 1, 100)));
+            AddVessel("Beacon", VesselType.Probe, "Duna");
             Start();
             Complete("Relay");
             Complete("Hopper");
+            Complete("Beacon");
             ClickToolbar();
 
-            Assert.Contains("Tracked Vessels: 2 Filter: [All]\n" +
-                "═══ DUNA SYSTEM ═══\n🚀 Hopper ⚠ LOW FUEL\n" +
+            Assert.Contains("Tracked Vessels: 3 Filter: [All]\n" +
+                "═══ DUNA SYSTEM ═══\n🛰 Beacon ✓ OPERATIONAL\n  No resources tracked\n🚀 Hopper ⚠ LOW FUEL\n" +
                 "  LF: <150 RGBA(0.20, 0.20, 0.20, 1.00)> <14.8 RGBA(0.80, 0.00, 0.00, 1.00)> 10 / 100  (10%)\n" +
                 "═══ EVE SYSTEM ═══\n🛰 Relay ✓ OPERATIONAL\n" +
                 "  EC: <150 RGBA(0.20, 0.20, 0.20, 1.00)> <111 RGBA(0.00, 0.80, 0.00, 1.00)> 150 / 200  (75%)\n" +
