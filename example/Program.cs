@@ -40,7 +40,6 @@ namespace RedFrontier.Example
             Console.OutputEncoding = new UTF8Encoding(false);
             KSPUtil.ApplicationRootPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "RedFrontierGame");
             HighLogic.SaveFolder = args.Length > 1 ? args[1] : "default";
-            Directory.CreateDirectory(KSPUtil.ApplicationRootPath);
             Planetarium.UniversalTime = 1000;
 
             var duna = new CelestialBody { bodyName = "Duna" };
