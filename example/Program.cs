@@ -144,7 +144,8 @@ namespace RedFrontier.Example
                 mainBody = body,
                 vesselType = type,
                 Landed = landed,
-                Parts = new List<Part>(parts)
+                Parts = new List<Part>(parts),
+                loaded = true
             };
         }
 

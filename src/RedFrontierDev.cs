@@ -39,6 +39,7 @@ namespace RedFrontier.Logistics
         private string bodyFilter = "All";
         
         // Save path
+        private string saveName;
         private string saveFilePath;
         
         private void Awake()
@@ -67,7 +68,7 @@ namespace RedFrontier.Logistics
             windowId = GUIUtility.GetControlID(FocusType.Passive);
             
             // Set save path
-            string saveName = HighLogic.SaveFolder ?? "default";
+            saveName = HighLogic.SaveFolder ?? "default";
             string gamesDataPath = Path.Combine(KSPUtil.ApplicationRootPath, "GameData");
             string rfPath = Path.Combine(gamesDataPath, "RedFrontier");
             
@@ -140,6 +141,15 @@ namespace RedFrontier.Logistics
         
         private void Update()
         {
+            // Loading another save from the main menu switches to that save's file and list.
+            if ((HighLogic.SaveFolder ?? "default") != saveName)
+            {
+                saveName = HighLogic.SaveFolder ?? "default";
+                saveFilePath = Path.Combine(Path.GetDirectoryName(saveFilePath), $"LogisticsData_{saveName}.cfg");
+                trackedVessels.Clear();
+                LoadTracking();
+            }
+            
             // Refreshing happens only while the window is open, and the timer does not advance
             // while it is hidden.
             if (!windowVisible) return;
@@ -681,6 +691,16 @@ namespace RedFrontier.Logistics
                     }
                     
                     var (current, max) = totals[res.resourceName];
+                    totals[res.resourceName] = (current + res.amount, max + res.maxAmount);
+                }
+            }
+            
+            // An unloaded vessel has no parts, so its amounts are read from its part snapshots.
+            if (!vessel.loaded)
+            {
+                foreach (ProtoPartResourceSnapshot res in vessel.protoVessel.protoPartSnapshots.SelectMany(p => p.resources))
+                {
+                    var (current, max) = totals.TryGetValue(res.resourceName, out var total) ? total : (0, 0);
                     totals[res.resourceName] = (current + res.amount, max + res.maxAmount);
                 }
             }

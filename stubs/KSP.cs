@@ -111,6 +111,8 @@ public class Vessel
     public VesselType vesselType;
     public bool Landed;
     public bool Splashed;
+    public bool loaded;
+    public ProtoVessel protoVessel;
 
     public List<T> FindPartModulesImplementing<T>() where T : class =>
         Parts.SelectMany(p => p.Modules.OfType<T>()).ToList();
@@ -127,6 +129,24 @@ public class ModuleResourceHarvester : PartModule { }
 public class ModuleResourceConverter : PartModule { }
 
 public class PartResource
+{
+    public string resourceName;
+    public double amount;
+    public double maxAmount;
+}
+
+/// <summary>The saved state of an unloaded vessel, whose Parts list is empty.</summary>
+public class ProtoVessel
+{
+    public List<ProtoPartSnapshot> protoPartSnapshots = new List<ProtoPartSnapshot>();
+}
+
+public class ProtoPartSnapshot
+{
+    public List<ProtoPartResourceSnapshot> resources = new List<ProtoPartResourceSnapshot>();
+}
+
+public class ProtoPartResourceSnapshot
 {
     public string resourceName;
     public double amount;

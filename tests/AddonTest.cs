@@ -106,7 +106,8 @@ namespace RedFrontier.Tests
                 vesselName = name,
                 vesselType = type,
                 mainBody = new CelestialBody { bodyName = body },
-                Parts = parts.ToList()
+                Parts = parts.ToList(),
+                loaded = true
             };
             FlightGlobals.Vessels.Add(vessel);
             return vessel;

@@ -121,6 +121,17 @@ namespace RedFrontier.Tests
             GUILayout.Click("Refresh Now");
             Frame();
             Assert.Contains(" 20 / 200 ", Frame());
+
+            // At the Space Centre the vessel is unloaded: no parts, only their snapshots.
+            var probe = FlightGlobals.Vessels.Single();
+            probe.loaded = false;
+            probe.Parts.Clear();
+            probe.protoVessel = new ProtoVessel { protoPartSnapshots = { new ProtoPartSnapshot { resources =
+                { new ProtoPartResourceSnapshot { resourceName = "ElectricCharge", amount = 30, maxAmount = 200 } } } } };
+            GUILayout.Click("Refresh Now");
+            Frame();
+            Assert.Contains(" 30 / 200 ", Frame());
+            Assert.Equal("30", ConfigNode.Load(SavePath()).GetNodes("VESSEL").Single().GetNodes("RESOURCE").Single().GetValue("current"));
         }
 
         [Fact]
@@ -144,6 +155,18 @@ namespace RedFrontier.Tests
             HighLogic.SaveFolder = "other";
             Start();
             Assert.Contains($"Save file: {SavePath("other")}\n[RF Logistics] No existing save file", Output);
+
+            // Back to the main menu and into the first save again, in the same session.
+            AddVessel("Rover");
+            Complete("Rover");
+            HighLogic.SaveFolder = "test";
+            Frame();
+            ClickToolbar();
+            string frame = Frame();
+            Assert.Contains("Tracked Vessels: 1 ", frame);
+            Assert.Contains("Probe", frame);
+            Assert.Equal(new[] { "Rover" }, ConfigNode.Load(SavePath("other")).GetNodes("VESSEL").Select(v => v.GetValue("name")));
+            Assert.Equal(new[] { "Probe" }, ConfigNode.Load(SavePath()).GetNodes("VESSEL").Select(v => v.GetValue("name")));
         }
     }
 }
