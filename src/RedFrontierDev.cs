@@ -69,8 +69,8 @@ namespace RedFrontier.Logistics
             
             // Set save path
             saveName = HighLogic.SaveFolder ?? "default";
-            string gamesDataPath = Path.Combine(KSPUtil.ApplicationRootPath, "GameData");
-            string rfPath = Path.Combine(gamesDataPath, "RedFrontier");
+            string gameDataPath = Path.Combine(KSPUtil.ApplicationRootPath, "GameData");
+            string rfPath = Path.Combine(gameDataPath, "RedFrontier");
             
             if (!Directory.Exists(rfPath))
             {
@@ -722,7 +722,7 @@ namespace RedFrontier.Logistics
         private void RefreshAll()
         {
             int updated = 0;
-            int removed = 0;
+            int notFound = 0;
             
             // The ids are copied first, so the loop walks a fixed snapshot of the keys.
             var vesselIds = trackedVessels.Keys.ToList();
@@ -743,18 +743,18 @@ namespace RedFrontier.Logistics
                 {
                     // Vessels that cannot be found stay in the list. They are only counted here,
                     // and the status column shows them as LOST.
-                    removed++;
+                    notFound++;
                 }
             }
             
             // The file is rewritten on every refresh that has at least one tracked entry, found or
             // not.
-            if (updated > 0 || removed > 0)
+            if (updated > 0 || notFound > 0)
             {
                 SaveTracking();
             }
             
-            Debug.Log($"[RF Logistics] Refreshed {updated} vessels ({removed} not found)");
+            Debug.Log($"[RF Logistics] Refreshed {updated} vessels ({notFound} not found)");
         }
         
         private void LoadTracking()
