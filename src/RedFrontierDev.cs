@@ -11,7 +11,6 @@ using ToolbarControl_NS;
 namespace RedFrontier.Logistics
 {
     /// <summary>
-    /// RFLogisticsTrackerMVP - MVP Version
     /// Auto-tracks deployed equipment and displays resource status
     /// </summary>
     [KSPAddon(KSPAddon.Startup.SpaceCentre, true)]
